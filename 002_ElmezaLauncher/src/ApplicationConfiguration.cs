@@ -1,6 +1,6 @@
 /// <summary>
-/// Applies Windows Forms process defaults (visual styles, non-GDI+ text rendering, per-monitor DPI
-/// scaling), and must run before any window is created.
+/// Applies Windows Forms process defaults (visual styles, non-GDI+ text rendering; per-monitor DPI
+/// scaling comes from App.config), and must run before any window is created.
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -8,7 +8,5 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(
-            System.Windows.Forms.HighDpiMode.PerMonitorV2);
     }
 }

@@ -38,6 +38,23 @@ public sealed class InstallationBundle
     }
 
     /// <summary>
+    /// Checks the signed manifest with the release key and its payload: format 1, a sequence of at
+    /// least 1, a version that is one safe path segment, safe listed paths with lowercase SHA-256
+    /// digests, and the launcher among them. SignedManifest keeps the bytes given.
+    /// </summary>
+    public static InstallationBundle Verify(byte[] manifest, string publicKey)
+    {
+        var payload = ReleaseCatalog.ReadSigned<InstallationPayload>(manifest, publicKey, Json);
+        if (payload.Format != 1 || payload.Sequence < 1 || payload.Version is null ||
+            !IsSafePath(payload.Version) || payload.Version.Contains('/') || payload.Files is null ||
+            payload.Files.Any(file => file is null || file.Path is null || !IsSafePath(file.Path) ||
+                file.Sha256 is null || !ReleaseCatalog.Digest.IsMatch(file.Sha256) || file.Bytes < 0) ||
+            !payload.Files.Any(file => file.Path == "Elmeza.Launcher.exe"))
+            throw new InvalidDataException("O manifesto de instalação não é válido.");
+        return new InstallationBundle(payload, manifest);
+    }
+
+    /// <summary>
     /// Allows only relative, slash-separated paths up to 240 characters, where every segment starts
     /// with a letter or digit and does not end in a dot. For example, "bin/game.exe" passes, while
     /// "../x", "a//b", "/a", "a\b", "name." and "aux.txt" fail. Reserved device names are matched
@@ -106,10 +123,10 @@ public sealed class InstallationBundle
                         StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("Destino fora da instalação.");
                 Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-                await using var input = entry.Open();
+                using var input = entry.Open();
                 // CreateNew fails if the file already exists, so nothing in staging is
                 // overwritten.
-                await using var output = new FileStream(destination, FileMode.CreateNew,
+                using var output = new FileStream(destination, FileMode.CreateNew,
                     FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous);
                 using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 var buffer = new byte[65536];
@@ -179,7 +196,7 @@ public sealed class InstallationBundle
                  directory = Path.GetDirectoryName(directory))
                 RejectReparsePoint(directory);
             RejectReparsePoint(path);
-            await using var input = File.OpenRead(path);
+            using var input = File.OpenRead(path);
             // The size test short-circuits, so files of the wrong size are never hashed.
             if (input.Length != file.Bytes ||
                 Convert.ToHexStringLower(await SHA256.HashDataAsync(input, cancellationToken)) !=

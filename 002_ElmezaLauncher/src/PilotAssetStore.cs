@@ -15,6 +15,10 @@ using System.IO.Compression;
 
 namespace Elmeza.Launcher;
 
+/// <summary>A row of the store's catalog.json: the request path, its object's hash and size.</summary>
+public sealed record PilotAsset(string Url, string Sha256, long Bytes);
+public sealed record PilotVerificationProgress(int FilesVerified, int TotalFiles, long BytesVerified, long TotalBytes);
+
 public sealed class PilotAssetStore
 {
     /// <summary>
@@ -104,7 +108,7 @@ public sealed class PilotAssetStore
             // comparison ignores case, as Windows paths do.
             if (!input.StartsWith(sourceRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Caminho de importação inválido.");
-            await using FileStream stream = new(input, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using FileStream stream = new(input, FileMode.Open, FileAccess.Read, FileShare.Read);
             string hash = Convert.ToHexStringLower(
                 await SHA256.HashDataAsync(stream, cancellationToken));
             if ((expectedHash is not null && hash != expectedHash) ||
@@ -116,7 +120,7 @@ public sealed class PilotAssetStore
             // is rewritten, so re-importing repairs a damaged object.
             if (File.Exists(target))
             {
-                await using FileStream old = File.OpenRead(target);
+                using FileStream old = File.OpenRead(target);
                 reusable = old.Length == stream.Length &&
                     Convert.ToHexStringLower(await SHA256.HashDataAsync(old, cancellationToken)) == hash;
             }
@@ -131,7 +135,7 @@ public sealed class PilotAssetStore
                 {
                     // Hashing read the stream to its end, so it must be rewound before copying.
                     stream.Position = 0;
-                    await using (FileStream output = new(
+                    using (FileStream output = new(
                         temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                         await stream.CopyToAsync(output, cancellationToken);
                     cancellationToken.ThrowIfCancellationRequested();
@@ -201,7 +205,7 @@ public sealed class PilotAssetStore
         foreach (PilotAsset asset in entries.Values)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            await using FileStream input = new(Path.Combine(root, "objects", asset.Sha256),
+            using FileStream input = new(Path.Combine(root, "objects", asset.Sha256),
                 FileMode.Open, FileAccess.Read, FileShare.Read, 65536,
                 FileOptions.Asynchronous | FileOptions.SequentialScan);
             if (input.Length != asset.Bytes ||

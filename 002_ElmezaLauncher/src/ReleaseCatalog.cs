@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -27,7 +28,7 @@ public sealed record SignedRelease(string Payload, string Signature);
 public sealed class ReleaseCatalog {
     public const int MaximumEnvelopeBytes = 4194304;
     private readonly Dictionary<string, ReleaseAsset> assets;
-    private static readonly Regex Digest = new("^[a-f0-9]{64}$", RegexOptions.Compiled);
+    internal static readonly Regex Digest = new("^[a-f0-9]{64}$", RegexOptions.Compiled);
     private static readonly JsonSerializerOptions Json = new() {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow
@@ -41,6 +42,42 @@ public sealed class ReleaseCatalog {
         // ToDictionary throws on duplicate paths, so a payload that lists the same path twice
         // cannot build a catalogue; keys are ordinal, so "/a.webp" and "/A.webp" are distinct.
         assets = payload.Assets.ToDictionary(asset => asset.Path, StringComparer.Ordinal);
+    }
+
+    /// <summary>
+    /// Checks the envelope's size, its RSA SHA-256 signature and every rule of the payload against
+    /// now and the highest sequence already accepted; any failure is an InvalidDataException.
+    /// </summary>
+    public static ReleaseCatalog Verify(byte[] envelope, string publicKey, Uri origin, DateTimeOffset now, long minimumSequence) {
+        if (envelope.Length > MaximumEnvelopeBytes) throw new InvalidDataException("O catálogo da distribuição excedeu o limite.");
+        ReleasePayload payload = ReadSigned<ReleasePayload>(envelope, publicKey, Json);
+        LauncherUpdate? launcher = payload.Launcher;
+        if (payload.Format != 1 || payload.Sequence < 1 || payload.Sequence < minimumSequence || payload.IssuedAt > now || now >= payload.ExpiresAt || payload.Assets is null
+            || payload.Assets.Any(asset => asset is null || !IsAssetPath(asset.Path) || asset.Sha256 is null || !Digest.IsMatch(asset.Sha256) || asset.Bytes <= 0)
+            || (launcher is not null && (launcher.Sequence < 1 || launcher.Sha256 is null || !Digest.IsMatch(launcher.Sha256) || launcher.Bytes <= 0 || launcher.Path is null || !Regex.IsMatch(launcher.Path, "^/launcher/[A-Za-z0-9][A-Za-z0-9_.-]*\\.exe$"))))
+            throw new InvalidDataException("O catálogo da distribuição não é válido.");
+        try { return new ReleaseCatalog(payload, origin); }
+        catch (ArgumentException exception) { throw new InvalidDataException("O catálogo da distribuição repete um recurso.", exception); }
+    }
+
+    /// <summary>
+    /// Reads the envelope {"payload":"…","signature":"…"} with no other member, checks the RSA
+    /// PKCS#1 v1.5 SHA-256 signature over the payload's UTF-8 bytes and returns the payload read
+    /// with the caller's options. Shared by the release catalog and the installation manifest.
+    /// </summary>
+    internal static T ReadSigned<T>(byte[] envelope, string publicKey, JsonSerializerOptions options) where T : class {
+        try {
+            SignedRelease signed = JsonSerializer.Deserialize<SignedRelease>(envelope, Json) ?? throw new InvalidDataException("Documento assinado ausente.");
+            if (signed.Payload is null || signed.Signature is null) throw new InvalidDataException("Documento assinado incompleto.");
+            using RSA rsa = RSA.Create();
+            rsa.FromXmlString(publicKey);
+            if (!rsa.VerifyData(System.Text.Encoding.UTF8.GetBytes(signed.Payload), Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                throw new InvalidDataException("A assinatura da distribuição não é válida.");
+            return JsonSerializer.Deserialize<T>(signed.Payload, options) ?? throw new InvalidDataException("Documento assinado vazio.");
+        }
+        catch (Exception exception) when (exception is JsonException or FormatException or CryptographicException or ArgumentException or NotSupportedException) {
+            throw new InvalidDataException("Documento assinado inválido.", exception);
+        }
     }
 
     public static bool IsAssetPath(string? path) {

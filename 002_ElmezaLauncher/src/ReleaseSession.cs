@@ -45,7 +45,7 @@ public sealed class ReleaseSession : IDisposable
             // CancelAfter resets the timer, so here and inside the loop each chunk starts a new
             // 90-second window. This limits a stalled stream, not the total download time.
             catalogTimeout.CancelAfter(TimeSpan.FromSeconds(90));
-            await using var input=await response.Content.ReadAsStreamAsync(catalogTimeout.Token);
+            using var input=await response.Content.ReadAsStreamAsync(catalogTimeout.Token);
             using var envelope=new MemoryStream();
             var buffer=new byte[32*1024];int count;
             while((count=await input.ReadAsync(buffer,catalogTimeout.Token))!=0)
@@ -110,8 +110,8 @@ public sealed class ReleaseSession : IDisposable
         var temporary=target+"."+Guid.NewGuid().ToString("N")+".partial";
         try
         {
-            await using(var input=File.OpenRead(source))
-            await using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None))
+            using(var input=File.OpenRead(source))
+            using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None))
                 await input.CopyToAsync(output,cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
             // The installer only appears at its target after the copy has fully finished.

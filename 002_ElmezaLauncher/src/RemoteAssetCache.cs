@@ -19,12 +19,11 @@ public sealed class RemoteAssetCache(string root,ReleaseCatalog catalog,HttpClie
     /// Redirects are refused and no decompression is done, so the bytes that are hashed are exactly
     /// the bytes the origin served.
     /// </summary>
-    public static SocketsHttpHandler CreateHttpHandler()=>new()
+    public static HttpClientHandler CreateHttpHandler()=>new()
     {
         AllowAutoRedirect=false,
         AutomaticDecompression=DecompressionMethods.None,
         UseCookies=false,
-        ConnectTimeout=TimeSpan.FromSeconds(15),
         MaxConnectionsPerServer=4,
     };
 
@@ -79,8 +78,8 @@ public sealed class RemoteAssetCache(string root,ReleaseCatalog catalog,HttpClie
                 // enforces the size in either case.
                 if(response.StatusCode!=System.Net.HttpStatusCode.OK||response.RequestMessage?.RequestUri!=request.RequestUri||(response.Content.Headers.ContentLength is {} length&&length!=asset.Bytes))
                     throw new InvalidDataException("A resposta do download não corresponde ao recurso solicitado.");
-                await using var input=await response.Content.ReadAsStreamAsync(cancellationToken);
-                await using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None,64*1024,FileOptions.Asynchronous|FileOptions.SequentialScan))
+                using var input=await response.Content.ReadAsStreamAsync(cancellationToken);
+                using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write,FileShare.None,64*1024,FileOptions.Asynchronous|FileOptions.SequentialScan))
                 using(var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
                 {
                     var buffer=new byte[64*1024];long received=0;int count;
@@ -113,7 +112,7 @@ public sealed class RemoteAssetCache(string root,ReleaseCatalog catalog,HttpClie
     private static async Task<bool> IsValidAsync(string path,ReleaseAsset asset,CancellationToken cancellationToken)
     {
         if(!File.Exists(path))return false;
-        await using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,64*1024,FileOptions.Asynchronous|FileOptions.SequentialScan);
+        using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,64*1024,FileOptions.Asynchronous|FileOptions.SequentialScan);
         // The hash is computed only when the length already matches.
         return stream.Length==asset.Bytes&&Convert.ToHexString(await SHA256.HashDataAsync(stream,cancellationToken)).ToLowerInvariant()==asset.Sha256;
     }

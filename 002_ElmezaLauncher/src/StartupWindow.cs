@@ -421,7 +421,7 @@ internal sealed class StartupWindow : Form
             LauncherUpdate expected = release.Catalog.Payload.Launcher;
             // The stream stays open until the method returns, so FileShare.Read allows other
             // readers but no writers during the check and the launch.
-            await using FileStream verified = new(executable, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using FileStream verified = new(executable, FileMode.Open, FileAccess.Read, FileShare.Read);
             if (verified.Length != expected.Bytes ||
                 Convert.ToHexStringLower(await SHA256.HashDataAsync(verified, lifetime.Token)) != expected.Sha256)
                 throw new InvalidDataException("O instalador da atualização precisa de reparo.");

@@ -106,4 +106,48 @@ public static class WindowDisplayProtocol
         new WindowResolution(1920, 1080),
         new WindowResolution(2560, 1440)
     ]);
+
+    /// <summary>
+    /// Reads {"kind":"elmeza.window.display","version":1,"action":"fullscreen"|"windowed"} and
+    /// {…,"action":"resolution","width":W,"height":H} posted from the panel origin, with the size
+    /// and source rules of WalletBrowserProtocol; a resolution must be one of Resolutions.
+    /// </summary>
+    public static bool TryRead(string source, string json, Uri panelOrigin, out WindowDisplayCommand command)
+    {
+        command = null!;
+        if (json.Length > 256 || !Uri.TryCreate(source, UriKind.Absolute, out Uri? sender) ||
+            !PilotOptions.IsSameOrigin(sender, panelOrigin))
+            return false;
+        try
+        {
+            using JsonDocument document = JsonDocument.Parse(json);
+            JsonElement root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object ||
+                !root.TryGetProperty("kind", out JsonElement kind) || kind.ValueKind != JsonValueKind.String ||
+                kind.GetString() != "elmeza.window.display" ||
+                !root.TryGetProperty("version", out JsonElement version) || version.ValueKind != JsonValueKind.Number ||
+                !version.TryGetInt32(out int number) || number != 1 ||
+                !root.TryGetProperty("action", out JsonElement action) || action.ValueKind != JsonValueKind.String)
+                return false;
+            int members = root.EnumerateObject().Count();
+            if (action.GetString() is "fullscreen" or "windowed" && members == 3)
+            {
+                command = new WindowDisplayCommand(action.GetString()!);
+                return true;
+            }
+            // A resolution carries exactly two more members, both integers naming a listed size.
+            if (action.GetString() != "resolution" || members != 5 ||
+                !root.TryGetProperty("width", out JsonElement width) || width.ValueKind != JsonValueKind.Number ||
+                !root.TryGetProperty("height", out JsonElement height) || height.ValueKind != JsonValueKind.Number ||
+                !width.TryGetInt32(out int w) || !height.TryGetInt32(out int h) ||
+                !Resolutions.Contains(new WindowResolution(w, h)))
+                return false;
+            command = new WindowDisplayCommand("resolution", new WindowResolution(w, h));
+            return true;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
 }

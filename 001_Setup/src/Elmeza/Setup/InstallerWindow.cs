@@ -121,7 +121,7 @@ internal sealed class InstallerWindow : Form
                 string target = Path.Combine(temporaryUi, relative.Replace('/', Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 using Stream source = Resource(resource);
-                await using FileStream output = File.Create(target);
+                using FileStream output = File.Create(target);
                 await source.CopyToAsync(output);
             }
             // DevTools remote debugging is bound to loopback and only turned on when debugPort has
@@ -208,8 +208,7 @@ internal sealed class InstallerWindow : Form
         using FolderBrowserDialog dialog = new FolderBrowserDialog
         {
             Description = "Escolha o disco ou a pasta onde o instalador criará a pasta Elmeza.",
-            UseDescriptionForTitle = true,
-            InitialDirectory = Path.GetDirectoryName(destination) ?? "",
+            SelectedPath = Path.GetDirectoryName(destination) ?? "",
             ShowNewFolderButton = true
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
