@@ -76,7 +76,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             base.OnPaint(e);
             string text = "WebView2 (stand-in)\n" + CoreWebView2?.Source + "\n" + CoreWebView2?.LastPosted;
-            using (var brush = new SolidBrush(ForeColor))
+            using (var brush = new SolidBrush(BackColor.GetBrightness() < 0.5f ? Color.White : Color.Black))
                 e.Graphics.DrawString(text, Font, brush, ClientRectangle);
         }
 
