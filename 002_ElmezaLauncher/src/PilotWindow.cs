@@ -60,19 +60,8 @@ internal sealed class PilotWindow : Form
         await web.EnsureCoreWebView2Async(environment);
         cancellationToken.ThrowIfCancellationRequested();
         CoreWebView2 core = web.CoreWebView2;
-        // The same lockdown as the startup window: web messages are the only channel, and
-        // DevTools and accelerator keys follow the debug port.
-        core.Settings.AreHostObjectsAllowed = false;
-        core.Settings.IsWebMessageEnabled = true;
-        core.Settings.AreDevToolsEnabled = options.DebugPort.HasValue;
-        core.Settings.AreDefaultContextMenusEnabled = false;
-        core.Settings.IsStatusBarEnabled = false;
-        core.Settings.AreBrowserAcceleratorKeysEnabled = options.DebugPort.HasValue;
+        StartupWindow.LockDown(core, options);
         core.NavigationStarting += (_, e) => e.Cancel = !IsAllowedNavigation(e.Uri);
-        core.NewWindowRequested += (_, e) => e.Handled = true;
-        core.DownloadStarting += (_, e) => e.Cancel = true;
-        core.PermissionRequested += (_, e) =>
-            e.State = CoreWebView2PermissionState.Deny;
         core.AddWebResourceRequestedFilter(new Uri(options.PanelOrigin, "/game/*").AbsoluteUri, CoreWebView2WebResourceContext.All);
         core.AddWebResourceRequestedFilter(new Uri(options.PanelOrigin, "/assets/*").AbsoluteUri, CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += async (_, e) => await AnswerAsync(e);

@@ -105,29 +105,17 @@ internal sealed class StartupWindow : Form
             if (lifetime.IsCancellationRequested)
                 return;
             CoreWebView2 core = web.CoreWebView2;
-            // Host objects are off, which leaves web messages as the only channel between the page
-            // and the launcher.
-            core.Settings.AreHostObjectsAllowed = false;
-            core.Settings.IsWebMessageEnabled = true;
-            core.Settings.AreDevToolsEnabled = options.DebugPort.HasValue;
-            core.Settings.AreDefaultContextMenusEnabled = false;
-            core.Settings.IsStatusBarEnabled = false;
-            core.Settings.AreBrowserAcceleratorKeysEnabled = options.DebugPort.HasValue;
+            LockDown(core, options);
             // Serves the bundled StartupUi folder under a virtual host name; Deny keeps pages from
             // other origins from loading those files.
             core.SetVirtualHostNameToFolderMapping(
                 "launcher.elmeza.invalid",
                 Path.Combine(AppContext.BaseDirectory, "StartupUi"),
                 CoreWebView2HostResourceAccessKind.Deny);
-            // Any navigation other than to the bundled index page is cancelled, and new windows,
-            // downloads and permission requests are refused, so the page cannot leave the
-            // launcher's content.
+            // Any navigation other than to the bundled index page is cancelled, so the page cannot
+            // leave the launcher's content.
             core.NavigationStarting += (_, e) =>
                 e.Cancel = e.Uri != "https://launcher.elmeza.invalid/index.html";
-            core.NewWindowRequested += (_, e) => e.Handled = true;
-            core.DownloadStarting += (_, e) => e.Cancel = true;
-            core.PermissionRequested += (_, e) =>
-                e.State = CoreWebView2PermissionState.Deny;
             core.WebMessageReceived += async (_, e) =>
             {
                 // A message is handled only while the index page is loaded and
@@ -196,6 +184,25 @@ internal sealed class StartupWindow : Form
             MessageBox.Show(this, "Não foi possível iniciar a janela de preparação. Verifique a instalação do WebView2.", "Elmeza", MessageBoxButtons.OK, MessageBoxIcon.Error);
             Close();
         }
+    }
+
+    /// <summary>
+    /// Shared with the game window. Host objects are off, which leaves web messages as the only
+    /// channel between the page and the launcher; new windows, downloads and permission requests
+    /// are refused.
+    /// </summary>
+    internal static void LockDown(CoreWebView2 core, PilotOptions options)
+    {
+        core.Settings.AreHostObjectsAllowed = false;
+        core.Settings.IsWebMessageEnabled = true;
+        core.Settings.AreDevToolsEnabled = options.DebugPort.HasValue;
+        core.Settings.AreDefaultContextMenusEnabled = false;
+        core.Settings.IsStatusBarEnabled = false;
+        core.Settings.AreBrowserAcceleratorKeysEnabled = options.DebugPort.HasValue;
+        core.NewWindowRequested += (_, e) => e.Handled = true;
+        core.DownloadStarting += (_, e) => e.Cancel = true;
+        core.PermissionRequested += (_, e) =>
+            e.State = CoreWebView2PermissionState.Deny;
     }
 
     /// <summary>
