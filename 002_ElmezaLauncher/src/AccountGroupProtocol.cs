@@ -72,9 +72,7 @@ public static class AccountGroupProtocol
 
         // The fallback accepts only short messages (at most 256 characters) whose source parses as
         // an absolute URI with the same origin as origin.
-        if (json.Length > 256 ||
-            !Uri.TryCreate(source, UriKind.Absolute, out var uri) ||
-            !PilotOptions.IsSameOrigin(uri, origin)) return false;
+        if (!WalletBrowserProtocol.IsFromPanel(source, json, origin)) return false;
         try
         {
             using var document = JsonDocument.Parse(json);

@@ -27,8 +27,7 @@ public static class WalletBrowserProtocol
         id = Guid.Empty;
         // Messages over 256 characters are refused before parsing, and the source must parse as an
         // absolute URI with the same origin as panelOrigin.
-        if (json.Length > 256 || !Uri.TryCreate(source, UriKind.Absolute, out Uri? sender) ||
-            !PilotOptions.IsSameOrigin(sender, panelOrigin))
+        if (!IsFromPanel(source, json, panelOrigin))
             return false;
         try
         {
@@ -52,6 +51,13 @@ public static class WalletBrowserProtocol
             return false;
         }
     }
+
+    /// <summary>
+    /// The source and size rules every panel message shares.
+    /// </summary>
+    internal static bool IsFromPanel(string source, string json, Uri panelOrigin) =>
+        json.Length <= 256 && Uri.TryCreate(source, UriKind.Absolute, out Uri? sender) &&
+        PilotOptions.IsSameOrigin(sender, panelOrigin);
 
     /// <summary>
     /// localPilot selects the localhost address over the public portal; the id is written in the

@@ -115,8 +115,7 @@ public static class WindowDisplayProtocol
     public static bool TryRead(string source, string json, Uri panelOrigin, out WindowDisplayCommand command)
     {
         command = null!;
-        if (json.Length > 256 || !Uri.TryCreate(source, UriKind.Absolute, out Uri? sender) ||
-            !PilotOptions.IsSameOrigin(sender, panelOrigin))
+        if (!WalletBrowserProtocol.IsFromPanel(source, json, panelOrigin))
             return false;
         try
         {
