@@ -11,7 +11,7 @@ public class PanelMessagesTests
     private static string Message(string kind, string extra = "") =>
         "{\"kind\":\"" + kind + "\",\"version\":1" + extra + "}";
 
-    private static string WithId(string kind) => Message(kind, ",\"id\":\"" + Id + "\"");
+    private static string WithId(string kind, string extra = "") => Message(kind, ",\"id\":\"" + Id + "\"" + extra);
 
     [Fact]
     public void WalletRequestFromThePanelGivesItsApprovalPage()
@@ -23,7 +23,7 @@ public class PanelMessagesTests
 
         Assert.False(WalletBrowserProtocol.TryRead("http://localhost:3003/jogo", WithId("elmeza.wallet.open"), Panel, out id));
         Assert.Equal(Guid.Empty, id);
-        Assert.False(WalletBrowserProtocol.TryRead(Source, Message("elmeza.wallet.open", ",\"id\":\"" + Id + "\",\"x\":1"), Panel, out _));
+        Assert.False(WalletBrowserProtocol.TryRead(Source, WithId("elmeza.wallet.open", ",\"x\":1"), Panel, out _));
     }
 
     [Fact]
