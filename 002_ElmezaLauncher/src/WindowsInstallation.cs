@@ -188,10 +188,11 @@ public static class WindowsInstallation
                 var target = Path.GetFullPath(Path.Combine(directory, file.Path.Replace('/', Path.DirectorySeparatorChar)));
                 if (!target.StartsWith(directory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("Remoção fora do escopo da instalação.");
-                // Every directory from the file's parent up to the version folder is checked, so
-                // no deletion passes through a link.
+                // Every existing directory from the file's parent up to the version folder is
+                // checked, so no deletion passes through a link; a missing one holds no file to
+                // delete.
                 for (var current = Path.GetDirectoryName(target); current is not null && current.Length >= directory.Length; current = Path.GetDirectoryName(current))
-                    if (File.GetAttributes(current).HasFlag(FileAttributes.ReparsePoint))
+                    if (Directory.Exists(current) && File.GetAttributes(current).HasFlag(FileAttributes.ReparsePoint))
                         throw new InvalidDataException("Link inesperado; remoção interrompida.");
                 if (File.Exists(target)) File.Delete(target);
             }

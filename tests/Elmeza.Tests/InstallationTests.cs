@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using Elmeza.Launcher;
+using Microsoft.Win32;
 
 namespace Elmeza.Tests;
 
@@ -78,5 +79,21 @@ public class InstallationTests
         parent.Write("Elmeza/notas.txt", [1]);
         Assert.Throws<InvalidOperationException>(() => WindowsInstallation.ValidateInstallDestination(root, null));
         Assert.Equal(root, WindowsInstallation.ValidateInstallDestination(root, root + Path.DirectorySeparatorChar));
+    }
+
+    [Fact]
+    public async Task UninstallRemovesTheListedFilesEvenWhenAFolderIsGone()
+    {
+        using TemporaryFolder parent = new();
+        string root = parent.Combine("Elmeza");
+        string version = await Bundle().ExtractAsync(Zip(Files), root);
+        Directory.Delete(Path.Combine(version, "StartupUi"), true);
+        // Stops rather than replacing a registration this account already holds.
+        Assert.Null(WindowsInstallation.RegisteredRoot());
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Elmeza"))
+            key.SetValue("InstallLocation", root);
+        await WindowsInstallation.UninstallAsync(Signing.PublicKey);
+        Assert.False(Directory.Exists(root));
+        Assert.Null(WindowsInstallation.RegisteredRoot());
     }
 }
