@@ -8,6 +8,7 @@
  * busy blocks overlapping work and early closing.
  */
 using System.Buffers;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -227,11 +228,13 @@ internal sealed class InstallerWindow : Form
     private async Task PrimaryAsync()
     {
         // Each press advances one step: removed closes, installed launches the program and closes,
-        // and otherwise the work runs.
+        // and otherwise the work runs. A launch that fails, as when elevation is declined or the
+        // file is gone, keeps the window open and shows the reason.
         if (removed) { Close(); return; }
         if (executable is not null)
         {
-            Process.Start(new ProcessStartInfo(executable) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(executable) });
+            try { Process.Start(new ProcessStartInfo(executable) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(executable) }); }
+            catch (Win32Exception exception) { Publish("error", exception.Message); return; }
             Close();
             return;
         }
