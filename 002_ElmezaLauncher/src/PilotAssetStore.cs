@@ -53,8 +53,8 @@ public sealed class PilotAssetStore
             // Tests the origin parameter, not the field, so release paths are accepted only
             // through FromRelease; Open and ImportAsync pass no origin and get only AssetUrl
             // paths.
-            bool subscription = origin is not null && ReleaseCatalog.IsAssetPath(asset.Url);
-            if ((!builtIn && !subscription) || !Digest.IsMatch(asset.Sha256) || asset.Bytes <= 0 ||
+            bool fromRelease = origin is not null && ReleaseCatalog.IsAssetPath(asset.Url);
+            if ((!builtIn && !fromRelease) || !Digest.IsMatch(asset.Sha256) || asset.Bytes <= 0 ||
                 asset.Bytes > 512L * 1024 * 1024 || !entries.TryAdd(asset.Url, asset))
                 throw new InvalidDataException("Catálogo piloto inválido.");
         }
@@ -166,8 +166,8 @@ public sealed class PilotAssetStore
         // expected digest: "Content/<64 hex>.json" gives "<64 hex>".
         PilotAsset manifest = await Copy(content, Path.GetFileNameWithoutExtension(content));
         byte[] contentBytes = await File.ReadAllBytesAsync(Path.Combine(root, "objects", manifest.Sha256));
-        using JsonDocument broker = JsonDocument.Parse(contentBytes);
-        foreach (JsonElement file in broker.RootElement.GetProperty("files").EnumerateArray())
+        using JsonDocument contentManifest = JsonDocument.Parse(contentBytes);
+        foreach (JsonElement file in contentManifest.RootElement.GetProperty("files").EnumerateArray())
         {
             string digest = file.GetProperty("sha256").GetString()!;
             string url = file.GetProperty("url").GetString()!;
