@@ -23,7 +23,6 @@ public sealed class ReleaseSession : IDisposable
 
     public static async Task<ReleaseSession> PrepareAsync(string root,Uri origin,string trustedPublicKey,IProgress<AssetTransferProgress> progress,CancellationToken cancellationToken,long installedLauncherSequence=0)
     {
-        const int maxCatalogBytes=4*1024*1024;
         var http=RemoteAssetCache.CreateHttpClient();
         try
         {
@@ -53,7 +52,7 @@ public sealed class ReleaseSession : IDisposable
                 catalogTimeout.CancelAfter(TimeSpan.FromSeconds(90));
                 // The cap is checked before each write. At 4,190,000 bytes, a 32,768-byte chunk
                 // would reach 4,222,768, which is over 4,194,304, so the read is rejected.
-                if(envelope.Length+count>maxCatalogBytes)throw new InvalidDataException("O catálogo da distribuição excedeu o limite.");
+                if(envelope.Length+count>ReleaseCatalog.MaximumEnvelopeBytes)throw new InvalidDataException("O catálogo da distribuição excedeu o limite.");
                 envelope.Write(buffer,0,count);
             }
             // The larger of the recorded sequence and the installed launcher sequence is passed to

@@ -115,13 +115,13 @@ internal sealed class StartupWindow : Form
             // Any navigation other than to the bundled index page is cancelled, so the page cannot
             // leave the launcher's content.
             core.NavigationStarting += (_, e) =>
-                e.Cancel = e.Uri != "https://launcher.elmeza.invalid/index.html";
+                e.Cancel = e.Uri != StartupProtocol.Page;
             core.WebMessageReceived += async (_, e) =>
             {
                 // A message is handled only while the index page is loaded and
                 // StartupProtocol.TryRead accepts its source and JSON; anything else is dropped
                 // without a reply.
-                if (core.Source != "https://launcher.elmeza.invalid/index.html" ||
+                if (core.Source != StartupProtocol.Page ||
                     !StartupProtocol.TryRead(e.Source, e.WebMessageAsJson, out string command))
                     return;
                 if (command == "ready")
@@ -174,7 +174,7 @@ internal sealed class StartupWindow : Form
                         await PlayAsync();
                 }
             };
-            core.Navigate("https://launcher.elmeza.invalid/index.html");
+            core.Navigate(StartupProtocol.Page);
         }
         catch (Exception)
         {
