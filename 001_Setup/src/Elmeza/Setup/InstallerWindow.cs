@@ -17,7 +17,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using Elmeza.Launcher;
 using Microsoft.Web.WebView2.Core;
-using WinFormsWebBrowser = Microsoft.Web.WebView2.WinForms.WebView2;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace Elmeza.Setup;
 
@@ -30,7 +30,7 @@ internal sealed class InstallerWindow : Form
     private const string Page = "https://installer.elmeza.invalid/index.html";
     private readonly bool uninstall;
     private readonly int? debugPort;
-    private readonly WinFormsWebBrowser web = new WinFormsWebBrowser { Dock = DockStyle.Fill };
+    private readonly WebView2 web = new WebView2 { Dock = DockStyle.Fill };
     private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
     /// <summary>
     /// Unique per window; holds both the extracted UI and the WebView2 profile, so one recursive
